@@ -93,6 +93,19 @@ public class DefaultOps<TEntity, TDbContext> : IDefaultOps<TEntity>
     }
 
     /// <summary>
+    /// Untyped form: reads the key on the entity's runtime type, and gives null when that type has
+    /// no property of the key's name.
+    /// </summary>
+    public object GetEntityKey(TEntity entity)
+    {
+        if (!HasKeyAttribute)
+            throw new InvalidOperationException(typeof(TEntity).FullName +
+                                                " doesn't have a unique primary Key");
+
+        return entity.GetType().GetProperty(_primaryKeyPropertyName)?.GetValue(entity, null);
+    }
+
+    /// <summary>
     /// Loads every row of the set, or of the reshaped query when queryConfig is given, into an
     /// array in one round trip.
     /// </summary>
@@ -102,6 +115,10 @@ public class DefaultOps<TEntity, TDbContext> : IDefaultOps<TEntity>
         await GetQueryableDbSet(queryConfig).ToArrayAsync();
     public IEnumerable<TEntity> GetAll() => GetQueryableDbSet().ToArray();
     public IEnumerable<TEntity> GetAll(Func<DbSet<TEntity>, IQueryable<TEntity>> queryConfig) => 
+        GetQueryableDbSet(queryConfig).ToArray();
+    public async Task<IEnumerable<TEntity>> GetAllEntitiesAsync(Func<DbSet<TEntity>, IQueryable<TEntity>>? queryConfig = null) =>
+        await GetQueryableDbSet(queryConfig).ToArrayAsync();
+    public IEnumerable<TEntity> GetAllEntities(Func<DbSet<TEntity>, IQueryable<TEntity>>? queryConfig = null) =>
         GetQueryableDbSet(queryConfig).ToArray();
 
     /// <summary>
@@ -135,15 +152,15 @@ public class DefaultOps<TEntity, TDbContext> : IDefaultOps<TEntity>
 
     /// <summary>
     /// The predicate is an expression, so the filter is translated into the database query;
-    /// queryConfig, when given, is applied before the filter.
+    /// queryConfig, when given, is applied before the filter. A null predicate means no filter.
     /// </summary>
     public async Task<IEnumerable<TEntity>> FindManyAsync(Expression<Func<TEntity, bool>> predicate) =>
         await GetQueryableDbSet()
-            .Where(predicate)
+            .Where(predicate ?? (_ => true))
             .ToArrayAsync();
     public async Task<IEnumerable<TEntity>> FindManyAsync(Expression<Func<TEntity, bool>> predicate, Func<DbSet<TEntity>, IQueryable<TEntity>> queryConfig) =>
         await GetQueryableDbSet(queryConfig)
-            .Where(predicate)
+            .Where(predicate ?? (_ => true))
             .ToArrayAsync();
     /// <summary>
     /// Both parts of the specification are optional: with no predicate every row of the query is
@@ -163,11 +180,11 @@ public class DefaultOps<TEntity, TDbContext> : IDefaultOps<TEntity>
     }
     public IEnumerable<TEntity> FindMany(Expression<Func<TEntity, bool>> predicate) => 
         GetQueryableDbSet()
-            .Where(predicate)
+            .Where(predicate ?? (_ => true))
             .ToArray();
     public IEnumerable<TEntity> FindMany(Expression<Func<TEntity, bool>> predicate, Func<DbSet<TEntity>, IQueryable<TEntity>> queryConfig) => 
         GetQueryableDbSet(queryConfig)
-            .Where(predicate)
+            .Where(predicate ?? (_ => true))
             .ToArray();
     /// <summary>
     /// Same steps as the asynchronous version: reshape, optional filter, optional dynamic ordering,
@@ -190,7 +207,7 @@ public class DefaultOps<TEntity, TDbContext> : IDefaultOps<TEntity>
     /// </summary>
     public async Task<IEnumerable<TResult>> SelectManyAsync<TResult>(Expression<Func<TEntity, bool>> predicate, Func<TEntity, TResult> selector) =>
         (await GetQueryableDbSet()
-            .Where(predicate)
+            .Where(predicate ?? (_ => true))
             .ToArrayAsync())
             .Select(selector)
             .ToArray();
@@ -199,7 +216,7 @@ public class DefaultOps<TEntity, TDbContext> : IDefaultOps<TEntity>
         Func<TEntity, TResult> selector, 
         Func<DbSet<TEntity>, IQueryable<TEntity>> queryConfig
     ) => (await GetQueryableDbSet(queryConfig)
-            .Where(predicate)
+            .Where(predicate ?? (_ => true))
             .ToArrayAsync())
             .Select(selector)
             .ToArray();
@@ -207,7 +224,7 @@ public class DefaultOps<TEntity, TDbContext> : IDefaultOps<TEntity>
         Expression<Func<TEntity, bool>> predicate, 
         Func<TEntity, TResult> selector
     ) => GetQueryableDbSet()
-            .Where(predicate)
+            .Where(predicate ?? (_ => true))
             .AsEnumerable()
             .Select(selector)
             .ToArray();
@@ -216,7 +233,7 @@ public class DefaultOps<TEntity, TDbContext> : IDefaultOps<TEntity>
         Func<TEntity, TResult> selector, 
         Func<DbSet<TEntity>, IQueryable<TEntity>> queryConfig
     ) => GetQueryableDbSet(queryConfig)
-            .Where(predicate)
+            .Where(predicate ?? (_ => true))
             .AsEnumerable()
             .Select(selector)
             .ToArray();
@@ -226,9 +243,9 @@ public class DefaultOps<TEntity, TDbContext> : IDefaultOps<TEntity>
     /// comes back depends on the order the database returns.
     /// </summary>
     public async Task<TEntity?> FindOneAsync(Expression<Func<TEntity, bool>> predicate) =>
-        await GetQueryableDbSet().FirstOrDefaultAsync(predicate);
+        await GetQueryableDbSet().FirstOrDefaultAsync(predicate ?? (_ => true));
     public async Task<TEntity?> FindOneAsync(Expression<Func<TEntity, bool>> predicate, Func<DbSet<TEntity>, IQueryable<TEntity>> queryConfig) =>
-        await GetQueryableDbSet(queryConfig).FirstOrDefaultAsync(predicate);
+        await GetQueryableDbSet(queryConfig).FirstOrDefaultAsync(predicate ?? (_ => true));
     /// <summary>
     /// Applying the dynamic ordering before FirstOrDefault is what makes the returned row
     /// deterministic, e.g. ordering by "Created desc" picks the newest match.
@@ -246,9 +263,9 @@ public class DefaultOps<TEntity, TDbContext> : IDefaultOps<TEntity>
     }
     
     public TEntity? FindOne(Expression<Func<TEntity, bool>> predicate) =>
-        GetQueryableDbSet().FirstOrDefault(predicate);
+        GetQueryableDbSet().FirstOrDefault(predicate ?? (_ => true));
     public TEntity? FindOne(Expression<Func<TEntity, bool>> predicate, Func<DbSet<TEntity>, IQueryable<TEntity>> queryConfig) =>
-        GetQueryableDbSet(queryConfig).FirstOrDefault(predicate);
+        GetQueryableDbSet(queryConfig).FirstOrDefault(predicate ?? (_ => true));
     public TEntity? FindOne(SmartSpecification<TEntity> smartSpecification, Func<DbSet<TEntity>, IQueryable<TEntity>>? queryConfig = null)
     {
         var entities = smartSpecification.SmartPredicate is null
@@ -261,27 +278,13 @@ public class DefaultOps<TEntity, TDbContext> : IDefaultOps<TEntity>
         return entities.FirstOrDefault();
     }
     /// <summary>
-    /// The referenceKey is not the raw key value: it must be an object that has a property with the
-    /// same name as the entity's key, such as another entity or an anonymous object like new { Id =
-    /// 5 } when the key is Id.
+    /// The referenceKey is either the raw key value, such as 5, or an object that has a property
+    /// with the same name as the entity's key, such as another entity or an anonymous object like
+    /// new { Id = 5 } when the key is Id.
     /// </summary>
     public async Task<TEntity?> FindByKeyAsync(object referenceKey)
     {
-        // Compares the boxed values with Equals, which needs matching types: an int 5 on the
-        // entity and a long 5 on referenceKey are not equal. A referenceKey lacking the property,
-        // or with a null value there, hits the null-forgiving operators and throws.
-        var entity = await FindOneAsync(entity => 
-            referenceKey
-                .GetType()
-                .GetProperty(_primaryKeyPropertyName)!
-                .GetValue(referenceKey, null)!
-                .Equals(
-                    entity
-                        .GetType()
-                        .GetProperty(_primaryKeyPropertyName)!
-                        .GetValue(entity, null)
-                )
-        );
+        var entity = await FindOneAsync(HasKey(referenceKey));
 
         return entity;
     }
@@ -291,38 +294,27 @@ public class DefaultOps<TEntity, TDbContext> : IDefaultOps<TEntity>
     /// </summary>
     public async Task<TEntity?> FindByKeyAsync(object referenceKey, Func<DbSet<TEntity>, IQueryable<TEntity>> queryConfig)
     {
-        var entity = await FindOneAsync(entity => 
-            referenceKey
-                .GetType()
-                .GetProperty(_primaryKeyPropertyName)!
-                .GetValue(referenceKey, null)!
-                .Equals(
-                    entity
-                        .GetType()
-                        .GetProperty(_primaryKeyPropertyName)!
-                        .GetValue(entity, null)
-                ),
-            queryConfig
-        );
+        var entity = await FindOneAsync(HasKey(referenceKey), queryConfig);
 
         return entity;
     }
     /// <summary>
     /// Synchronous form of the key lookup with the same requirements on the shape of referenceKey.
     /// </summary>
-    public TEntity? FindByKey(object referenceKey) => 
-        FindOne(entity => 
-            referenceKey
-                .GetType()
-                .GetProperty(_primaryKeyPropertyName)!
-                .GetValue(referenceKey, null)!
-                .Equals(
-                    entity
-                        .GetType()
-                        .GetProperty(_primaryKeyPropertyName)!
-                        .GetValue(entity, null)
-                )
-        );
+    public TEntity? FindByKey(object referenceKey, Func<DbSet<TEntity>, IQueryable<TEntity>>? queryConfig = null) => 
+        FindOne(HasKey(referenceKey), queryConfig);
+
+    /// <summary>
+    /// Takes the key value from the key-named property of referenceKey when it has one, else
+    /// referenceKey itself; EF.Property keeps the comparison translatable to SQL.
+    /// </summary>
+    private Expression<Func<TEntity, bool>> HasKey(object referenceKey)
+    {
+        var keyProperty = referenceKey.GetType().GetProperty(_primaryKeyPropertyName);
+        var key = keyProperty is null ? referenceKey : keyProperty.GetValue(referenceKey, null);
+
+        return entity => Equals(EF.Property<object>(entity, _primaryKeyPropertyName), key);
+    }
 
     /// <summary>
     /// Maps each DTO to a new entity, runs the auto updaters, adds it to the set, saves once for
@@ -824,8 +816,8 @@ public class DefaultOps<TEntity, TDbContext> : IDefaultOps<TEntity>
     }
 
     /// <summary>
-    /// Deletes the entity whose key matches the key-named property on referenceKey; false when
-    /// nothing matches.
+    /// Deletes the entity whose key matches referenceKey, a raw key or an object carrying the
+    /// key-named property; false when nothing matches.
     /// </summary>
     public async Task<bool> DeleteEntityByKeyAsync(object referenceKey)
     {
