@@ -3,7 +3,7 @@
  * entity type, so later calls skip the model lookup.
  */
 using System;
-using System.Collections.Generic;
+using System.Collections.Concurrent;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata;
 
@@ -13,7 +13,7 @@ public static class EntityKeyPropertyCache {
 	/// <summary>
 	/// Keyed by entity type only, so a name cached through one context type answers for any other.
 	/// </summary>
-	private static readonly Dictionary<Type, string> CachedKeyProperties = new ();
+	private static readonly ConcurrentDictionary<Type, string> CachedKeyProperties = new ();
 
 	public static string? GetPrimaryKeyPropertyName<TEntity, TDbContext>(TDbContext dbContext)
 		where TEntity : class
