@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq.Expressions;
 using System.Threading.Tasks;
 using JetBrains.Annotations;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Aldavo.Environment.Abstractions.Models;
 using Aldavo.Environment.Abstractions.Models.EndpointOptions;
@@ -73,11 +74,11 @@ public abstract class AbstractedController<TRepository, TEntity, TAddDtoModel, T
 		return options.ResponseProcessor != null ? options.ResponseProcessor.Invoke(entities) : entities;
 	}
 
-	[HttpGet, ProducesResponseType(200)]
+	[HttpGet, ProducesResponseType(StatusCodes.Status200OK)]
 	public virtual async Task<ActionResult<IEnumerable<TEntity>>> GetAll()
 		=> Ok(await GetAllExtension(null));
 
-	[HttpPost, ProducesResponseType(200)]
+	[HttpPost, ProducesResponseType(StatusCodes.Status200OK)]
 	public virtual async Task<ActionResult<TEntity>> AddSingle([FromBody] TAddDtoModel entityData)
 	{
 		// Order matters: the DTO transform runs before the auth check, so the checker sees the
@@ -102,7 +103,7 @@ public abstract class AbstractedController<TRepository, TEntity, TAddDtoModel, T
 		                  : _options.AddSingle.ResponseProcessor.Invoke(createdEntity));
 	}
 
-	[HttpGet("{id:int}"), ProducesResponseType(200), ProducesResponseType(404)]
+	[HttpGet("{id:int}"), ProducesResponseType(StatusCodes.Status200OK), ProducesResponseType(StatusCodes.Status404NotFound)]
 	public virtual async Task<ActionResult<TEntity>> GetSingle(int id)
 	{
 		Assert.OrThrow<MethodNotAllowedException>(!_options.GetSingle.Disabled);
@@ -121,23 +122,23 @@ public abstract class AbstractedController<TRepository, TEntity, TAddDtoModel, T
 		return Ok(_options.GetSingle.ResponseProcessor != null ? _options.GetSingle.ResponseProcessor.Invoke(entity) : entity);
 	}
 
-	[HttpPut("{id:int}"), ProducesResponseType(200), ProducesResponseType(404)]
+	[HttpPut("{id:int}"), ProducesResponseType(StatusCodes.Status200OK), ProducesResponseType(StatusCodes.Status404NotFound)]
 	public virtual async Task<ActionResult<TEntity>> EditSingle(int id, [FromBody] TEditDtoModel model)
 	{
 		Assert.OrThrow<MethodNotAllowedException>(!_options.EditSingle.Disabled);
 
 		// The loaded entity is used only for the transform and auth check; the update itself goes
 		// through the key and the DTO.
-		TEntity entityToUpdated = await Repository
+		TEntity entityToUpdate = await Repository
 		                               .DefaultOps()
 		                               .FindByKeyAsync(id, _options.EditSingle.DbSetConfigurator);
-		Assert.IsNotNull<NotFoundException>(entityToUpdated);
+		Assert.IsNotNull<NotFoundException>(entityToUpdate);
 
 		// Apply custom configuration, that will only be applied if not null
-		_options.EditSingle.TransformBeforeEdit?.Invoke(entityToUpdated, model);
+		_options.EditSingle.TransformBeforeEdit?.Invoke(entityToUpdate, model);
 
 		if (_options.EditSingle.AuthChecker != null) {
-			Assert.OrThrow<UnauthorizedException>(_options.EditSingle.AuthChecker.Invoke(entityToUpdated, model));
+			Assert.OrThrow<UnauthorizedException>(_options.EditSingle.AuthChecker.Invoke(entityToUpdate, model));
 		}
 
 		TEntity updatedEntity = await Repository
@@ -150,7 +151,7 @@ public abstract class AbstractedController<TRepository, TEntity, TAddDtoModel, T
 		                  : updatedEntity);
 	}
 
-	[HttpDelete("{id:int}"), ProducesResponseType(200), ProducesResponseType(404)]
+	[HttpDelete("{id:int}"), ProducesResponseType(StatusCodes.Status200OK), ProducesResponseType(StatusCodes.Status404NotFound)]
 	public virtual async Task<ActionResult> DeleteOne(int id)
 	{
 		Assert.OrThrow<MethodNotAllowedException>(!_options.DeleteSingle.Disabled);
