@@ -35,7 +35,7 @@ public class SmartSpecification<TEntity> where TEntity : class
 	/// This predicate will always return the empty list.
 	/// It is used as a <see langword="default" /> to start the dynamic creation of the <see cref="Expression{FuncOfTEntity}" />
 	/// </summary>
-	private static Expression<Func<T, bool>> False<T>() => @_ => false;
+	private static Expression<Func<T, bool>> False<T>() => _ => false;
 
 	/// <summary>
 	/// Null means no filter was requested.
@@ -114,12 +114,12 @@ public class SmartSpecification<TEntity> where TEntity : class
 		foreach (PropertyInfo property in properties) {
 			// Build predicate
 			ParameterExpression  arg           = Expression.Parameter(typeof(TEntity), "x");
-			MemberExpression     Item          = Expression.Property(arg, property);
-			var                  itemAsObject  = Expression.Convert(Item, typeof(object));
+			MemberExpression     item          = Expression.Property(arg, property);
+			var                  itemAsObject  = Expression.Convert(item, typeof(object));
 			// The null guard comes first so that ToString and Contains are never invoked on a null
 			// value.
 			var                  notNull       = Expression.NotEqual(itemAsObject, NullConstant);
-			var                  itemToString  = Expression.Call(Item, nameof(ToString), null);
+			var                  itemToString  = Expression.Call(item, nameof(ToString), null);
 			ConstantExpression   constantValue = Expression.Constant(dictionary
 				                                                         .First(pair => property.Name.Equals(pair.Key, StringComparison.OrdinalIgnoreCase))
 				                                                         .Value);
@@ -130,7 +130,7 @@ public class SmartSpecification<TEntity> where TEntity : class
 			// NOTE: Contains cannot be used on not string type (non-primitive type).
 			if (property.PropertyType == typeof(string)) {
 				// Search using contains LIKE functionality, for string match.
-				contains = Expression.Call(Item, nameof(string.Contains), null, constantValue);
+				contains = Expression.Call(item, nameof(string.Contains), null, constantValue);
 			}
 			else {
 				// Search using contains LIKE functionality, for numeric match.
@@ -189,9 +189,9 @@ public class SmartSpecification<TEntity> where TEntity : class
 		if (!hasSelect || !isSelectValid) return new string[] { };
 
 		// Parse values -> Title (or) Title,Description
-		var orderByValues = value.ToString();
+		var selectValues = value.ToString();
 
-		var fields = orderByValues.Split(FieldsSeparator);
+		var fields = selectValues.Split(FieldsSeparator);
 
 		return BuildSmartSelect(fields);
 	}
