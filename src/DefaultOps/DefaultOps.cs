@@ -62,7 +62,7 @@ public class DefaultOps<TEntity, TDbContext> : IDefaultOps<TEntity>
     /// <summary>
     /// True only when the cache returned a non-empty key property name.
     /// </summary>
-    private bool HasKeyAttribute =>
+    private bool HasPrimaryKeyProperty =>
         !string.IsNullOrEmpty(_primaryKeyPropertyName);
 
     /// <summary>
@@ -71,7 +71,7 @@ public class DefaultOps<TEntity, TDbContext> : IDefaultOps<TEntity>
     /// </summary>
     public T? GetEntityKey<T>(TEntity entity)
     {
-        if (!HasKeyAttribute)
+        if (!HasPrimaryKeyProperty)
             throw new InvalidOperationException(typeof(TEntity).FullName +
                                                 " doesn't have a unique primary Key");
 
@@ -98,7 +98,7 @@ public class DefaultOps<TEntity, TDbContext> : IDefaultOps<TEntity>
     /// </summary>
     public object GetEntityKey(TEntity entity)
     {
-        if (!HasKeyAttribute)
+        if (!HasPrimaryKeyProperty)
             throw new InvalidOperationException(typeof(TEntity).FullName +
                                                 " doesn't have a unique primary Key");
 
@@ -284,9 +284,7 @@ public class DefaultOps<TEntity, TDbContext> : IDefaultOps<TEntity>
     /// </summary>
     public async Task<TEntity?> FindByKeyAsync(object referenceKey)
     {
-        var entity = await FindOneAsync(HasKey(referenceKey));
-
-        return entity;
+        return await FindOneAsync(HasKey(referenceKey));
     }
     /// <summary>
     /// Same key match, but the search runs on the query produced by queryConfig, so includes or
@@ -294,9 +292,7 @@ public class DefaultOps<TEntity, TDbContext> : IDefaultOps<TEntity>
     /// </summary>
     public async Task<TEntity?> FindByKeyAsync(object referenceKey, Func<DbSet<TEntity>, IQueryable<TEntity>> queryConfig)
     {
-        var entity = await FindOneAsync(HasKey(referenceKey), queryConfig);
-
-        return entity;
+        return await FindOneAsync(HasKey(referenceKey), queryConfig);
     }
     /// <summary>
     /// Synchronous form of the key lookup with the same requirements on the shape of referenceKey.
@@ -431,8 +427,7 @@ public class DefaultOps<TEntity, TDbContext> : IDefaultOps<TEntity>
         // Re-runs the original predicate, so rows the update moved out of the filter are not
         // returned: with predicate x => !x.Done and an action setting Done to true, the result is
         // empty.
-        var finalEntities = await FindManyAsync(predicate);
-        return finalEntities;
+        return await FindManyAsync(predicate);
     }
     /// <summary>
     /// Same flow as the action overload, but each entity is replaced by the result of mapping the
@@ -463,8 +458,7 @@ public class DefaultOps<TEntity, TDbContext> : IDefaultOps<TEntity>
             _repository.OnEntitiesUpdated(abstractedRepositorySavedEntities);
         }
 
-        var finalEntities = await FindManyAsync(predicate);
-        return finalEntities;
+        return await FindManyAsync(predicate);
     }
     /// <summary>
     /// Synchronous copy: load, change, auto-update, mark Modified, save once, notify when
@@ -854,21 +848,21 @@ public class DefaultOps<TEntity, TDbContext> : IDefaultOps<TEntity>
     /// </summary>
     private TEntity ApplyAutoUpdater(TEntity entity)
     {
-        foreach (var data in _autoUpdaters)
+        foreach (var autoUpdater in _autoUpdaters)
         {
             // A missing condition counts as true, so an updater added with only an action always
             // runs its Then; e.g. with When = e => e.Count > 10, an entity with Count 12 runs
             // Then, one with Count 3 runs Otherwise.
-            var shouldUpdate = data.When is null || data.When(entity);
+            var shouldUpdate = autoUpdater.When is null || autoUpdater.When(entity);
             // Then and Otherwise are each optional; when the chosen branch is null the updater
             // does nothing for that entity.
             switch (shouldUpdate)
             {
                 case true:
-                    data.Then?.Invoke(entity);
+                    autoUpdater.Then?.Invoke(entity);
                     break;
                 case false:
-                    data.Otherwise?.Invoke(entity);
+                    autoUpdater.Otherwise?.Invoke(entity);
                     break;
             }
         }
